@@ -59,6 +59,7 @@ namespace Desktop_Sharing_2009
             this.axRDPViewer1.OnAttendeeDisconnected += new AxRDPCOMAPILib._IRDPSessionEvents_OnAttendeeDisconnectedEventHandler(this.OnAttendeeDisconnectedViewer);
             this.axRDPViewer1.OnConnectionEstablished += new System.EventHandler(this.OnConnectionEstablished);
             this.axRDPViewer1.OnAttendeeConnected += new AxRDPCOMAPILib._IRDPSessionEvents_OnAttendeeConnectedEventHandler(this.OnAttendeeConnectedViewer);
+            this.axRDPViewer1.OnControlLevelChangeRequest += new AxRDPCOMAPILib._IRDPSessionEvents_OnControlLevelChangeRequestEventHandler(this.OnControlLevelChanged);
             // 
             // Form2
             // 
