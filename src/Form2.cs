@@ -114,7 +114,7 @@ namespace Desktop_Sharing_2009
 
         private void OnError(object sender, AxRDPCOMAPILib._IRDPSessionEvents_OnErrorEvent e)
         {
-            string strMessage = "The following error occurred: " + e.ToString();
+            string strMessage = "The following error occurred: " + e.errorInfo;
             string strCaption = "Desktop Sharing 2009";
             MessageBoxButtons btnMessageBox = MessageBoxButtons.OK;
 
@@ -125,7 +125,7 @@ namespace Desktop_Sharing_2009
         {
             // Cancelling the close keeps the form and its viewer control alive so the same
             // instance can be shown again; the user can only minimize it.
-            e.Cancel = true;
+            e.Cancel = e.CloseReason == CloseReason.UserClosing;
             WindowState = FormWindowState.Minimized;
         }
 
@@ -143,6 +143,7 @@ namespace Desktop_Sharing_2009
             }
             catch (System.NullReferenceException) { ;}
             catch (ObjectDisposedException) { ;}
+            catch (System.Net.Sockets.SocketException) { mainwindow.ClientConnectViaIPSocket.Close(); }
             try
             {
                mainwindow.WorkerSocketClient.Shutdown(System.Net.Sockets.SocketShutdown.Both);
@@ -150,7 +151,7 @@ namespace Desktop_Sharing_2009
             }
             catch (ObjectDisposedException) { ;}
             catch (NullReferenceException) { ;}
-            catch (System.Net.Sockets.SocketException) { ;}
+            catch (System.Net.Sockets.SocketException) { mainwindow.WorkerSocketClient.Close(); }
 
             try
             {

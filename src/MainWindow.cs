@@ -75,7 +75,6 @@ namespace Desktop_Sharing_2009
             listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             ClientSocketListener = listener.Server;
-            // A listener closed once a session stands accepts nothing.
             listener.AcceptSocketAsync().ContinueWith(accepted => receiveInvitation(() => WorkerSocketClient = accepted.Result), TaskContinuationOptions.OnlyOnRanToCompletion);
         }
 

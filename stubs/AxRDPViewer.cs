@@ -25,11 +25,7 @@ namespace AxRDPCOMAPILib
     public class _IRDPSessionEvents_OnAttendeeConnectedEvent { public IRDPSRAPIAttendee pAttendee; }
     public class _IRDPSessionEvents_OnAttendeeDisconnectedEvent { public IRDPSRAPIAttendeeDisconnectInfo pDisconnectInfo; }
 
-    public class _IRDPSessionEvents_OnErrorEvent
-    {
-        public object errorInfo;
-        public override string ToString() { return errorInfo.ToString(); }
-    }
+    public class _IRDPSessionEvents_OnErrorEvent { public object errorInfo; }
 
     /// <summary>
     /// Raises the session's events on its own UI thread.
@@ -90,7 +86,7 @@ namespace AxRDPCOMAPILib
                 }
                 Raise(OnConnectionTerminated, new _IRDPSessionEvents_OnConnectionTerminatedEvent());
             }
-            catch (Exception)
+            catch
             {
                 Raise(OnConnectionFailed, EventArgs.Empty);
             }

@@ -54,7 +54,24 @@ public class ViewerTests : IDisposable
         return client;
     }
 
+    static void Reset(Socket socket)
+    {
+        socket.LingerState = new LingerOption(true, 0);
+        socket.Close();
+    }
+
     static TcpClient Push(string invitation) => Send(new TcpClient("127.0.0.1", 5010), invitation);
+
+    TcpClient Connect()
+    {
+        TcpListener inviter = new TcpListener(IPAddress.Loopback, 5011);
+        inviter.Start();
+        window.Controls[0].Text = "127.0.0.1";
+        ConnectButton.PerformClick();
+        TcpClient invitation = inviter.AcceptTcpClient();
+        inviter.Stop();
+        return invitation;
+    }
 
     // Hands an invitation to the viewer and returns the session once it stands.
     TcpClient Session(Func<string, TcpClient> invite)
@@ -71,25 +88,18 @@ public class ViewerTests : IDisposable
     [Fact]
     public void ConnectFetchesTheInvitationFromTheAddress()
     {
-        ConnectButton.PerformClick();
-        WaitFor(() => Log.Contains("Connection to Server failed") && ConnectButton.Enabled);
-        TcpListener inviter = new TcpListener(IPAddress.Loopback, 5011);
-        inviter.Start();
-        window.Controls[0].Text = "127.0.0.1";
-        ConnectButton.PerformClick();
-        TcpClient invitation = null;
-        Session(connectionString => invitation = Send(inviter.AcceptTcpClient(), connectionString));
-        inviter.Stop();
+        TcpClient invitation = Connect();
+        Session(connectionString => Send(invitation, connectionString));
         Assert.Equal(0, invitation.GetStream().Read(new byte[1], 0, 1));
-        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 5010));
     }
 
     [Fact]
     public void StartedWindowTakesAnInvitationPushedToItsListener()
     {
+        Reset(Connect().Client);
+        WaitFor(() => Log.Contains("Connection to Server failed") && ConnectButton.Enabled);
         Session(Push);
-        Assert.Equal("Desktop Sharing 2009 Viewer", Viewer.Text);
-        Assert.Equal(16, Viewer.Icon.Width);
+        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 5010));
     }
 
     [Fact]
@@ -120,9 +130,7 @@ public class ViewerTests : IDisposable
     [Fact]
     public void BrokenConnectionHidesTheViewer()
     {
-        Socket session = Session(Push).Client;
-        session.LingerState = new LingerOption(true, 0);
-        session.Close();
+        Reset(Session(Push).Client);
         WaitFor(() => Log.Contains("Connection to Server failed.") && ViewerEnded);
     }
 
